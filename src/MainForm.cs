@@ -32,8 +32,11 @@ internal sealed class MainForm : Form
         BackColor = Color.FromArgb(3, 19, 46);
         StartPosition = FormStartPosition.CenterScreen;
         AutoScaleMode = AutoScaleMode.Dpi;
-        ClientSize = LogicalToDeviceUnits(new Size(1280, 720));
-        MinimumSize = LogicalToDeviceUnits(new Size(640, 360));
+        ClientSize = new Size(1280, 720);
+        MinimumSize = new Size(640, 360);
+        // Tamanhos em 96 dpi, escalados para o DPI da tela.
+        AutoScaleDimensions = new SizeF(96F, 96F);
+        PerformAutoScale();
         KeyPreview = true;
 
         try { Icon = Icon.ExtractAssociatedIcon(App.ExePath); } catch { /* ícone opcional */ }
