@@ -83,11 +83,12 @@ internal static class Updater
         WritePending(p);
 
         // With MaxApplyTries 3, the fourth open gives up, so a broken build is tried at most three
-        // times.
+        // times. The exe goes, but the entry stays as the record, so the same build is not
+        // downloaded again.
         if (p.tries > MaxApplyTries)
         {
             App.Log($"atualização: {p.version} falhou {MaxApplyTries} vezes; desistindo desta versão");
-            Clear();                  // sem isto, todo abrir tenta de novo
+            try { File.Delete(p.file); } catch { }
             return false;
         }
 
@@ -140,7 +141,7 @@ internal static class Updater
     }
 
     /// <summary>A atualização guardada, confirmada (existe, bate o tamanho e o hash) —
-    /// senão apaga e devolve null.</summary>
+    /// senão apaga e devolve null (a desistida fica só como registro).</summary>
     private static Pending? ReadyPending()
     {
         var p = ReadPending();
@@ -153,6 +154,7 @@ internal static class Updater
             Clear();
             return null;
         }
+        if (p.tries > MaxApplyTries) return null;   // versão desistida: só o registro
 
         try
         {
@@ -265,9 +267,10 @@ internal static class Updater
             }
 
             var pend = ReadPending();
-            // The same version with the same hash is already downloaded and still verifies, so it
-            // is not fetched again.
-            if (pend is not null && pend.code == info.code && pend.sha256 == sha && ReadyPending() is not null)
+            // The same version with the same hash is already downloaded and still verifies, or was
+            // given up, so it is not fetched again.
+            if (pend is not null && pend.code == info.code && pend.sha256 == sha
+                && (pend.tries > MaxApplyTries || ReadyPending() is not null))
                 return;
 
             App.Log($"atualização: baixando {info.version} ({info.code}, {info.size / 1048576} MB) de {dl.Host}");

@@ -160,13 +160,15 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public async Task ApplyOnStartGivesUpAfterThreeTries()
+    public async Task ApplyOnStartGivesUpAfterThreeTriesAndTheSameBuildIsNotFetchedAgain()
     {
         Publish(exe);
         await Updater.CheckAsync(false);
         Pending(App.Code + 1, Downloaded, tries: 3);
         Assert.False(Updater.ApplyOnStart(Array.Empty<string>()));
-        Assert.False(File.Exists(PendingFile));
         Assert.False(File.Exists(Downloaded));
+        await Updater.CheckAsync(true);
+        Assert.Single(server.Asked, "/PelmeVio.exe");
+        Assert.False(Updater.ApplyOnStart(Array.Empty<string>()));
     }
 }
