@@ -19,6 +19,7 @@ internal sealed class MainForm : Form
     private readonly string? apiOverride;
     private readonly bool debug;
     private bool fullScreen;
+    private bool elementFullScreen;   // a tela cheia veio de um elemento da página
     private FormWindowState prevState;
     private Rectangle prevBounds;
 
@@ -93,9 +94,13 @@ internal sealed class MainForm : Form
             core.NavigationStarting += OnNavigationStarting;
             core.ProcessFailed += OnProcessFailed;
             core.DocumentTitleChanged += (_, _) => { /* o título é fixo “PelmeVio” */ };
-            // Page-driven full screen (for example a video element) drives the same window mode,
-            // so leaving it also restores the frame and rewrites the saved preference.
-            core.ContainsFullScreenElementChanged += (_, _) => SetFullScreen(core.ContainsFullScreenElement);
+            // Page-driven full screen (for example a video element) drives the same window mode;
+            // leaving it restores the frame only when the element was what made it full screen.
+            core.ContainsFullScreenElementChanged += (_, _) =>
+            {
+                if (core.ContainsFullScreenElement) { elementFullScreen = !fullScreen; SetFullScreen(true); }
+                else if (elementFullScreen) SetFullScreen(false);
+            };
 
             // Capture is set up before the first navigation so errors from the start page are
             // logged too.
