@@ -30,6 +30,9 @@ internal static class App
 
     public static bool IsSpanish => CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es";
 
+    /// <summary>O idioma do usuário para o WebView2 e o web app.</summary>
+    public static string Language => IsPortuguese ? "pt-BR" : (IsSpanish ? "es-419" : "en-US");
+
     /// <summary>O texto no idioma do usuário; inglês para os demais.</summary>
     public static string L(string pt, string en, string es) => IsPortuguese ? pt : IsSpanish ? es : en;
 

@@ -16,7 +16,7 @@ internal static class DeviceInfo
             ["platform"] = "windows",
             ["version"] = App.Version,
             ["code"] = App.Code,
-            ["language"] = App.IsPortuguese ? "pt-BR" : (App.IsSpanish ? "es-419" : "en-US"),
+            ["language"] = App.Language,
             ["machine"] = Environment.MachineName,
             ["os"] = Environment.OSVersion.VersionString,
         };

@@ -60,7 +60,7 @@ internal sealed class MainForm : Form
         {
             var options = new CoreWebView2EnvironmentOptions(
                 additionalBrowserArguments: "--autoplay-policy=no-user-gesture-required",
-                language: App.IsPortuguese ? "pt-BR" : (App.IsSpanish ? "es-419" : "en-US"));
+                language: App.Language);
 
             var userData = Path.Combine(App.DataDir, "WebView2");
             var env = await CoreWebView2Environment.CreateAsync(userDataFolder: userData, options: options);
