@@ -51,8 +51,9 @@ public class UpdaterTests : IDisposable
     private static string Downloaded => Path.Combine(Dir, $"PelmeVio-{App.Code + 1}.exe");
 
     private readonly LoopbackServer server = new();
-    // Um arquivo .NET (começa com MZ) que o Mono abre e que termina logo, sem ponto de entrada.
-    private readonly byte[] exe = File.ReadAllBytes(typeof(UpdaterTests).Assembly.Location);
+    // Um arquivo .NET (começa com MZ) que o Mono abre e que termina logo, sem ponto de entrada. Não
+    // o dos testes: aberto, o Setup.Init dele apagaria a pasta dos testes no meio de outro teste.
+    private readonly byte[] exe = File.ReadAllBytes(typeof(Microsoft.Web.WebView2.Core.CoreWebView2).Assembly.Location);
 
     public UpdaterTests()
     {
