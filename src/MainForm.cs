@@ -290,7 +290,7 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>Traz a janela à frente (chamado em outra tentativa de abrir o app).</summary>
-    public void BringToFront2()
+    public void Wake()
     {
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         Show();
