@@ -137,7 +137,7 @@ internal sealed class MainForm : Form
                     using var doc = System.Text.Json.JsonDocument.Parse(e.ParameterObjectAsJson);
                     var root = doc.RootElement;
                     string type = root.GetProperty("type").GetString() ?? "";
-                    var args = new System.Collections.Generic.List<string>();
+                    var args = new List<string>();
                     foreach (var arg in root.GetProperty("args").EnumerateArray())
                     {
                         // Primitive arguments carry a value; objects and errors only carry a

@@ -312,7 +312,7 @@ internal static class Updater
             var got = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
             if (total != info.size) throw new Exception($"tamanho {total} != {info.size}");
             if (got != sha) throw new Exception("sha256 não confere");
-            if (head[0] != (byte)'M' || head[1] != (byte)'Z') throw new Exception("não é um .exe");
+            if (head[0] != 'M' || head[1] != 'Z') throw new Exception("não é um .exe");
 
             // The .part file becomes the final exe only after size, hash and header all match. The
             // pending entry is written after the move, so it never points at an unverified file.
